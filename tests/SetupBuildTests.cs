@@ -69,4 +69,16 @@ public class SetupBuildTests
         foreach (Match use in Regex.Matches(setup, @"\{(?:Dynamic|Static)Resource ([^}\s]+)\}"))
             Assert.True(keys.ContainsKey(use.Groups[1].Value), use.Value + " is not in Theme.xaml");
     }
+
+    [Fact]
+    public void InstallerBuildCarriesPayloadAndRuntimeAsGiven()
+    {
+        var payload = Path.GetTempFileName();
+        var vcRedist = Path.GetTempFileName();
+        File.WriteAllBytes(payload, [0x4D, 0x5A, 1, 2, 3]);
+        File.WriteAllBytes(vcRedist, [0x4D, 0x5A, 9, 8]);
+        var exe = Build("-p:Payload=" + payload, "-p:VCRedist=" + vcRedist);
+        Assert.Equal(File.ReadAllBytes(payload), Bytes(exe, "Payload.exe"));
+        Assert.Equal(File.ReadAllBytes(vcRedist), Bytes(exe, "VCRedist.exe"));
+    }
 }
