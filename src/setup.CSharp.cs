@@ -34,7 +34,7 @@ internal static class Setup
             using (var fontStream = Resource("FontFamily.txt"))
                 if (fontStream != null)
                     using (var reader = new StreamReader(fontStream))
-                        window.FontFamily = new FontFamily(new Uri("pack://application:,,,/"), "./" + "fonts/" + "#" + reader.ReadToEnd());
+                        window.FontFamily = new FontFamily(new Uri("pack://application:,,,/"), "./fonts/#" + reader.ReadToEnd());
 
             using (var logo = Resource("Logo.txt"))
                 using (var reader = new StreamReader(logo))
@@ -219,7 +219,7 @@ internal static class Setup
         foreach (var hive in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
             foreach (var view in new[] { RegistryView.Registry32, RegistryView.Registry64 })
                 using (var root = RegistryKey.OpenBaseKey(hive, view))
-                using (var key = root.OpenSubKey(@"SOFTWARE\Microsoft\EdgeUpdate\Clients\" + "{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}"))
+                using (var key = root.OpenSubKey(@"SOFTWARE\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}"))
                 {
                     Version version;
                     if (key != null && Version.TryParse(Convert.ToString(key.GetValue("pv", "")), out version) && version.Major > 0) return true;
