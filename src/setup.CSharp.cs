@@ -283,15 +283,15 @@ internal static class Setup
             }
             else
             {
-                System.IO.Directory.CreateDirectory(installDir);
-                System.IO.File.AppendAllText(log, DateTime.UtcNow.ToString("O") + " Setup started\r\n");
+                Directory.CreateDirectory(installDir);
+                File.AppendAllText(log, DateTime.UtcNow.ToString("O") + " Setup started\r\n");
                 // The installed files cannot be replaced while the app or its engine is running,
                 // so setup stops before changing anything.
                 if (Process.GetProcessesByName("retake").Length > 0 || Process.GetProcessesByName("retake-engine").Length > 0) throw new InvalidOperationException("Quit Retake from the system tray, then try again.");
                 // Each attempt gets its own temp folder, so a retry never reuses files from an
                 // earlier one.
                 work = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Retake-Setup-" + Guid.NewGuid().ToString("N"));
-                System.IO.Directory.CreateDirectory(work);
+                Directory.CreateDirectory(work);
                 Stage(0, "Checking Windows components...");
                 // The runtime installer runs elevated only when the check fails. A user who
                 // already has the runtime sees no permission prompt.
@@ -326,7 +326,7 @@ internal static class Setup
                         @"runtime\obs\core\win-capture\win-capture.dll", @"runtime\obs\core\win-capture\data\graphics-hook64.dll", 
                         @"runtime\obs\core\win-wasapi\win-wasapi.dll", @"runtime\obs\core\obs-ffmpeg\obs-ffmpeg.dll", 
                         @"runtime\ffmpeg\bin\ffmpeg.exe", @"runtime\ffmpeg\bin\ffprobe.exe", @"runtime\mpv\libmpv-2.dll" })
-                    if (!System.IO.File.Exists(System.IO.Path.Combine(installDir, file))) throw new IOException("An installed file is missing: " + file + ". Run setup again.");
+                    if (!File.Exists(System.IO.Path.Combine(installDir, file))) throw new IOException("An installed file is missing: " + file + ". Run setup again.");
                 if (!WebViewInstalled()) throw new InvalidOperationException("Windows WebView2 did not finish installing. Connect to the internet and run setup again.");
                 File.AppendAllText(log, "Setup completed\r\n");
             }
