@@ -334,9 +334,9 @@ internal static class Setup
             complete = true;
             // In preview mode the steps still show bullets, so every step label is rebuilt with a
             // check.
-            for (var checkpoint = 0; checkpoint < 3; checkpoint++)
+            for (var i = 0; i < 3; i++)
             {
-                var text = Find<TextBlock>("Step" + checkpoint);
+                var text = Find<TextBlock>("Step" + i);
                 text.Text = "✓  " + text.Text.TrimStart(' ', '•', '✓');
                 text.Foreground = Color("fg-2");
             }
